@@ -6,7 +6,7 @@ namespace ELROLIN.Common.Web.Extensions
 {
     internal static class CurrentUserInfoMapper
     {
-        public static CurrentUserInfo From(CurrentLoginUserModel model)
+        public static CurrentUserInfo From(this CurrentLoginUserModel model)
         {
             if (model == null) return null;
             if (model.UserId <= 0)

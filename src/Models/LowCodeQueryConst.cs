@@ -6,8 +6,14 @@ namespace ELROLIN.Common.Web.Models
     {
         public const string SESSION_CURRENT_USER_ID = "@@CURRENT_USER_ID";
         public const string SESSION_CURRENT_STORE_ID = "@@CURRENT_STORE_ID";
+        public const string SESSION_CURRENT_ORG_ID = "@@CURRENT_ORG_ID";
+        public const string SESSION_CURRENT_OPEN_ID = "@@CURRENT_OPEN_ID";
+        public const string SESSION_OPERATER_ORG_ID = "@@OPERATER_ORG_ID";
         public const string MY_SESSION_CURRENT_USER_ID = "@_CURRENT_USER_ID";
         public const string MY_SESSION_CURRENT_STORE_ID = "@_CURRENT_STORE_ID";
+        public const string MY_SESSION_CURRENT_ORG_ID = "@_CURRENT_ORG_ID";
+        public const string MY_SESSION_CURRENT_OPEN_ID = "@_CURRENT_OPEN_ID";
+        public const string MY_SESSION_OPERATER_ORG_ID = "@_OPERATER_ORG_ID";
 
         public static string GetLowCodeQueryCacheKey(string name)
         {
@@ -54,12 +60,18 @@ namespace ELROLIN.Common.Web.Models
             {
                 { SESSION_CURRENT_USER_ID, "当前登录用户ID" },
                 { SESSION_CURRENT_STORE_ID, "当前登录门店ID" },
+                { SESSION_CURRENT_ORG_ID, "当前登录机构ID" },
+                { SESSION_CURRENT_OPEN_ID, "当前会员OpenId" },
+                { SESSION_OPERATER_ORG_ID, "技服平台账套ID" },
             };
 
         private static Dictionary<string, string> _mySupportSessionValues = new Dictionary<string, string>()
             {
                 { MY_SESSION_CURRENT_USER_ID, "当前登录用户ID" },
                 { MY_SESSION_CURRENT_STORE_ID, "当前登录门店ID" },
+                { MY_SESSION_CURRENT_ORG_ID, "当前登录机构ID" },
+                { MY_SESSION_CURRENT_OPEN_ID, "当前会员OpenId" },
+                { MY_SESSION_OPERATER_ORG_ID, "技服平台账套ID" },
             };
 
     }

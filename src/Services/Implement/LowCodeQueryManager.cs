@@ -527,9 +527,9 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                 var strInfo = string.Empty;
                 if (dbType == EnumDBType.SQLServer)
                 {
-                    if (!AppConst.SupportSessionFields.Keys.Select(t => t.ToLower()).Contains(match.Value.ToLower()))
+                    if (!LowCodeQueryConst.SupportSessionFields.Keys.Select(t => t.ToLower()).Contains(match.Value.ToLower()))
                     {
-                        strInfo = "不支持的会话变量" + match.Value + "，当前支持的会话变量：" + string.Join("、", AppConst.SupportSessionFields.Select(x => x.Key + "(" + x.Value + ")"));
+                        strInfo = "不支持的会话变量" + match.Value + "，当前支持的会话变量：" + string.Join("、", LowCodeQueryConst.SupportSessionFields.Select(x => x.Key + "(" + x.Value + ")"));
                     }
                     else
                     {
@@ -538,9 +538,9 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                 }
                 else if (dbType == EnumDBType.MySQL)
                 {
-                    if (!AppConst.MySupportSessionFields.Keys.Select(t => t.ToLower()).Contains(match.Value.ToLower()))
+                    if (!LowCodeQueryConst.MySupportSessionFields.Keys.Select(t => t.ToLower()).Contains(match.Value.ToLower()))
                     {
-                        strInfo = "不支持的会话变量" + match.Value + "，当前支持的会话变量：" + string.Join("、", AppConst.MySupportSessionFields.Select(x => x.Key + "(" + x.Value + ")"));
+                        strInfo = "不支持的会话变量" + match.Value + "，当前支持的会话变量：" + string.Join("、", LowCodeQueryConst.MySupportSessionFields.Select(x => x.Key + "(" + x.Value + ")"));
                     }
                     else
                     {
@@ -579,14 +579,14 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         {
             if (dbType == EnumDBType.SQLServer)
             {
-                if (AppConst.SupportSessionFields.Keys.Select(t => t.ToLower()).Contains("@" + match.Value.ToLower()))
+                if (LowCodeQueryConst.SupportSessionFields.Keys.Select(t => t.ToLower()).Contains("@" + match.Value.ToLower()))
                 {
                     continue;
                 }
             }
             else if (dbType == EnumDBType.MySQL)
             {
-                if (AppConst.MySupportSessionFields.Keys.Select(t => t.ToLower()).Contains(match.Value.ToLower()))
+                if (LowCodeQueryConst.MySupportSessionFields.Keys.Select(t => t.ToLower()).Contains(match.Value.ToLower()))
                 {
                     continue;
                 }
@@ -610,8 +610,8 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     {
         if (string.IsNullOrWhiteSpace(paramName)) return false;
         var normalizedName = paramName.Trim().TrimStart('@', '_');
-        return AppConst.SupportSessionFields.Keys
-            .Concat(AppConst.MySupportSessionFields.Keys)
+        return LowCodeQueryConst.SupportSessionFields.Keys
+            .Concat(LowCodeQueryConst.MySupportSessionFields.Keys)
             .Any(variable => variable.TrimStart('@', '_').Equals(normalizedName, StringComparison.OrdinalIgnoreCase));
     }
 
