@@ -21,7 +21,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 builder.Host.UseLowCodeQuery(true);
 
 builder.Services.AddHttpContextAccessor();
-builder.Services.AddControllers().AddNewtonsoftJson();
+builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddNewtonsoftJson();
 builder.Services.AddTenantDbContenxts(() => builder.Configuration.GetConnectionString("OP_MySql"));
 builder.Services.AddCSRedisClient(() => builder.Configuration.GetConnectionString("Redis"));
 
