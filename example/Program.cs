@@ -5,6 +5,7 @@ using ELROLIN.Core.Dependency;
 using ELROLIN.Core.Domain;
 using ELROLIN.Core.Exceptions;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -41,7 +42,8 @@ app.Use(async (context, next) =>
         var elrolinException = ex as ELROLINException;
         context.Response.StatusCode = elrolinException?.HttpStatusCode ?? 500;
         context.Response.ContentType = "application/json";
-        await context.Response.WriteAsync(JsonConvert.SerializeObject(CallResult.Fail(ex.Message, elrolinException?.Code ?? EnumStateCode.Http500InternalServerError)));
+        var result = CallResult.Fail(ex.Message, elrolinException?.Code ?? EnumStateCode.Http500InternalServerError);
+        await context.Response.WriteAsync(JsonConvert.SerializeObject(result, new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() }));
     }
 });
 app.MapControllers();

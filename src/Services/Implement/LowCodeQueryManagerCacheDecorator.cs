@@ -44,10 +44,11 @@ namespace ELROLIN.Common.Web.Services.Implement
         {
             var query = await GetQueryConfigAsync(inputDto.Name);
             // The config is loaded before the lookup because both the TTL and the user context
-            // part of the key come from it.
+            // part of the key come from it. The hash is taken before the inner call, which
+            // fills in defaults such as OrderBy on the input.
+            var conditionHash = query is { cache_ttl: > 0 } ? GenerateConditionHash(inputDto, query) : null;
             if (query is { cache_ttl: > 0 })
             {
-                var conditionHash = GenerateConditionHash(inputDto, query);
                 var cached = await TryGetCachedResultAsync<CallResult<DataSet>>(query.query_name, conditionHash);
                 if (cached is not null)
                 {
@@ -58,10 +59,6 @@ namespace ELROLIN.Common.Web.Services.Implement
             var result = await _inner.ExecMultidataQueryAsync(inputDto);
             if (query is { cache_ttl: > 0 })
             {
-                // The hash is rebuilt after the inner call rather than reused, so an exception
-                // from the context key (for example, missing mall login) propagates before any
-                // result is stored.
-                var conditionHash = GenerateConditionHash(inputDto, query);
                 await TrySetCachedResultAsync(query.query_name, conditionHash, result, query.cache_ttl.Value, query.query_name);
             }
 
@@ -71,9 +68,9 @@ namespace ELROLIN.Common.Web.Services.Implement
         public async Task<CallResult> ExecQueryAsync(ExecQueryAsyncInputDto inputDto)
         {
             var query = await GetQueryConfigAsync(inputDto.Name);
+            var conditionHash = query is { cache_ttl: > 0 } ? GenerateConditionHash(inputDto, query) : null;
             if (query is { cache_ttl: > 0 })
             {
-                var conditionHash = GenerateConditionHash(inputDto, query);
                 var cached = await TryGetCachedResultAsync<CallResult>(query.query_name, conditionHash);
                 if (cached is not null)
                 {
@@ -84,7 +81,6 @@ namespace ELROLIN.Common.Web.Services.Implement
             var result = await _inner.ExecQueryAsync(inputDto);
             if (query is { cache_ttl: > 0 })
             {
-                var conditionHash = GenerateConditionHash(inputDto, query);
                 await TrySetCachedResultAsync(query.query_name, conditionHash, result, query.cache_ttl.Value, query.query_name);
             }
 
@@ -94,9 +90,9 @@ namespace ELROLIN.Common.Web.Services.Implement
         public async Task<CallResult> ExecGroupQueryAsync(ExecQueryAsyncInputDto inputDto)
         {
             var query = await GetQueryConfigAsync(inputDto.Name);
+            var conditionHash = query is { cache_ttl: > 0 } ? GenerateConditionHash(inputDto, query) : null;
             if (query is { cache_ttl: > 0 })
             {
-                var conditionHash = GenerateConditionHash(inputDto, query);
                 var cached = await TryGetCachedResultAsync<CallResult>(query.query_name, conditionHash);
                 if (cached is not null)
                 {
@@ -107,7 +103,6 @@ namespace ELROLIN.Common.Web.Services.Implement
             var result = await _inner.ExecGroupQueryAsync(inputDto);
             if (query is { cache_ttl: > 0 })
             {
-                var conditionHash = GenerateConditionHash(inputDto, query);
                 await TrySetCachedResultAsync(query.query_name, conditionHash, result, query.cache_ttl.Value, query.query_name);
             }
 
@@ -117,11 +112,11 @@ namespace ELROLIN.Common.Web.Services.Implement
         public async Task<PagingCallResult> ExecQueryPagingAsync(ExecQueryPagingAsyncInputDto inputDto)
         {
             var query = await GetQueryConfigAsync(inputDto.Name);
+            var conditionHash = query is { cache_ttl: > 0 } ? GenerateConditionHash(inputDto, query) : null;
             // Page numbers of zero or less never read from the cache, but the result is still
             // written afterwards.
             if (inputDto.PageNo > 0 && query is { cache_ttl: > 0 })
             {
-                var conditionHash = GenerateConditionHash(inputDto, query);
                 var cached = await TryGetCachedResultAsync<PagingCallResult>(query.query_name, conditionHash);
                 if (cached is not null)
                 {
@@ -132,7 +127,6 @@ namespace ELROLIN.Common.Web.Services.Implement
             var result = await _inner.ExecQueryPagingAsync(inputDto);
             if (query is { cache_ttl: > 0 })
             {
-                var conditionHash = GenerateConditionHash(inputDto, query);
                 await TrySetCachedResultAsync(query.query_name, conditionHash, result, query.cache_ttl.Value, query.query_name);
             }
 
