@@ -1,5 +1,11 @@
+using Autofac;
 using Dapper;
+using ELROLIN.EntityFrameworkCore.DbContexts;
+using ELROLIN.EntityFrameworkCore.Repositories;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Hosting;
+using System.Data;
 using MySqlConnector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -27,6 +33,15 @@ namespace ELROLIN.Common.Web.Tests
 INSERT INTO tb_user_point_flow(order_no, trade_type, num) VALUES ('LC1', 1, 10), ('LC2', 1, 20), ('LC3', -1, 30), ('LC4', 1, 40), ('LC5', -1, 50)");
             CreateClient();
             RedisHelper.Instance.NodesServerManager.FlushDb();
+        }
+
+        /// <summary>
+        /// SQL Server 不在本机：租户作用域的 IRepository 换成记录 SQL 的替身，其上下文在 MariaDB 上
+        /// </summary>
+        protected override IHost CreateHost(IHostBuilder builder)
+        {
+            builder.ConfigureContainer<ContainerBuilder>(container => container.RegisterType<TenantRepositoryDouble>().As<IRepository>().InstancePerLifetimeScope());
+            return base.CreateHost(builder);
         }
 
         public static string Token(object payload) =>
@@ -81,6 +96,25 @@ VALUES (@module, @name, @fields, @tables, @sumFields, @groupFields, @where, @sql
         }
 
         private const string StaffTokenMarker = "staff";
+    }
+
+    public class TenantRepositoryDouble : IRepository
+    {
+        public static List<string> Executed { get; } = new();
+
+        public DbContext DbContext { get; } = new EfCoreDbContext(new DbContextOptionsBuilder<EfCoreDbContext>().UseMySql(HostFixture.ConnectionString, ServerVersion.AutoDetect(HostFixture.ConnectionString)).Options);
+
+        public DataTable SqlQuery(string sql, object param = null)
+        {
+            Executed.Add(sql + " | " + JsonConvert.SerializeObject(param));
+            return new DataTable();
+        }
+
+        public int ExecuteSqlRaw(string sql, object param = null) => throw new NotSupportedException();
+
+        public T ExecuteSqlScalar<T>(string sql, object param = null) => throw new NotSupportedException();
+
+        public List<T> SqlQueryAnonymousType<T>(string sql, T template, object param = null) => throw new NotSupportedException();
     }
 
     [CollectionDefinition("host")]

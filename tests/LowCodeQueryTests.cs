@@ -217,5 +217,21 @@ namespace ELROLIN.Common.Web.Tests
                 Sql("DELETE FROM erp_sys_model_menu WHERE id = 900");
             }
         }
+
+        [Fact]
+        public async Task SqlServerTenantQuery_RunsInTheTenantScopeWithSqlServerSyntax()
+        {
+            AddQuery("lc_sqlserver_list", "id, name", "erp_sto_store", "id = @@CURRENT_USER_ID", dbType: 1);
+            AddQuery("lc_sqlserver_paging", "id, name", "erp_sto_store", "id > 0", dbType: 1);
+
+            await _host.PostAsync("/api/ExecQuery", new { Name = "lc_sqlserver_list" });
+            Assert.StartsWith("SELECT id, name FROM erp_sto_store\r\nWHERE id = @@CURRENT_USER_ID  order by id", TenantRepositoryDouble.Executed.Last());
+            Assert.EndsWith(" | {\"@CURRENT_USER_ID\":7}", TenantRepositoryDouble.Executed.Last());
+
+            // OFFSET … FETCH NEXT，替身的上下文在 MariaDB 上执行
+            var page = await _host.PostAsync("/api/ExecQueryPaging", new { Name = "lc_sqlserver_paging", PageNo = 2, PageSize = 2 });
+            Assert.Equal(5, (int)page["data"]["totalRow"]);
+            Assert.Equal(new[] { "3", "4" }, Ids(page["data"]["pageData"]));
+        }
     }
 }
