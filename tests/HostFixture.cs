@@ -5,6 +5,8 @@ using ELROLIN.EntityFrameworkCore.Repositories;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using System.Collections.Concurrent;
 using System.Data;
 using MySqlConnector;
 using Newtonsoft.Json;
@@ -41,6 +43,7 @@ INSERT INTO tb_user_point_flow(order_no, trade_type, num) VALUES ('LC1', 1, 10),
         protected override IHost CreateHost(IHostBuilder builder)
         {
             builder.ConfigureContainer<ContainerBuilder>(container => container.RegisterType<TenantRepositoryDouble>().As<IRepository>().InstancePerLifetimeScope());
+            builder.ConfigureLogging(logging => logging.AddProvider(new CapturingLoggerProvider()));
             return base.CreateHost(builder);
         }
 
@@ -68,34 +71,61 @@ INSERT INTO tb_user_point_flow(order_no, trade_type, num) VALUES ('LC1', 1, 10),
 VALUES (@module, @name, @fields, @tables, @sumFields, @groupFields, @where, @sql, 1, @dbType, @ttl, @multidata, NOW())", new { module, name, fields, tables, sumFields, groupFields, where, sql, dbType, ttl, multidata });
         }
 
-        public HttpClient Client(string token = null, string tenant = TenantId)
+        /// <summary>
+        /// 以 ClientGuid 租户与 token 用户（默认员工）发请求，返回响应正文
+        /// </summary>
+        public async Task<string> SendAsync(HttpMethod method, string path, object body = null, string token = StaffTokenMarker, IDictionary<string, string> headers = null)
         {
-            var client = CreateClient();
-            client.DefaultRequestHeaders.Add("ClientGuid", tenant);
-            if (token != null)
+            var request = new HttpRequestMessage(method, path);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token == StaffTokenMarker ? StaffToken : token);
+            var allHeaders = new Dictionary<string, string> { ["ClientGuid"] = TenantId };
+            foreach (var header in headers ?? new Dictionary<string, string>())
             {
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                allHeaders[header.Key] = header.Value;
             }
-            return client;
+            foreach (var header in allHeaders)
+            {
+                request.Headers.Add(header.Key, header.Value);
+            }
+            if (body != null)
+            {
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            }
+            var response = await CreateClient().SendAsync(request);
+            return await response.Content.ReadAsStringAsync();
         }
 
         public async Task<JObject> PostAsync(string path, object body, string token = StaffTokenMarker, IDictionary<string, string> headers = null)
         {
-            var client = Client(token == StaffTokenMarker ? StaffToken : token);
-            foreach (var header in headers ?? new Dictionary<string, string>())
-            {
-                client.DefaultRequestHeaders.Add(header.Key, header.Value);
-            }
-            var response = await client.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
+            return JObject.Parse(await SendAsync(HttpMethod.Post, path, body, token, headers));
         }
 
-        public async Task<string> GetAsync(string path, string token = StaffTokenMarker)
+        public Task<string> GetAsync(string path, string token = StaffTokenMarker, IDictionary<string, string> headers = null)
         {
-            return await Client(token == StaffTokenMarker ? StaffToken : token).GetStringAsync(path);
+            return SendAsync(HttpMethod.Get, path, null, token, headers);
         }
 
         private const string StaffTokenMarker = "staff";
+    }
+
+    /// <summary>
+    /// 收集宿主写出的日志行（消息服务替身把消息写到日志）
+    /// </summary>
+    public class CapturingLoggerProvider : ILoggerProvider, ILogger
+    {
+        public static ConcurrentQueue<string> Lines { get; } = new();
+
+        public ILogger CreateLogger(string categoryName) => this;
+
+        public IDisposable BeginScope<TState>(TState state) => null;
+
+        public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Information;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => Lines.Enqueue(formatter(state, exception));
+
+        public void Dispose()
+        {
+        }
     }
 
     public class TenantRepositoryDouble : IRepository

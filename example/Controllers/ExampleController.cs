@@ -74,7 +74,7 @@ namespace ELROLIN.Common.Web.Example.Controllers
         public bool UpdateBizNo(long id, string bizNo) => _authBizManager.UpdateBizNo(id, bizNo);
 
         [HttpPost]
-        [AuthCheck(ContinueFunc = "(function(b){return b.amount>100})")]
+        [AuthCheck(ContinueFunc = "(function(b){return b.order.amount>100})")]
         public CallResult Refund([FromBody] object body) => CallResult.Ok(body);
 
         [HttpPost]

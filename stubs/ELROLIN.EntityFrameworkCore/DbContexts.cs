@@ -4,6 +4,7 @@
 // when a new entity joins.
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 using System.Collections.Concurrent;
 
 namespace ELROLIN.EntityFrameworkCore.DbContexts
@@ -29,6 +30,14 @@ namespace ELROLIN.EntityFrameworkCore.DbContexts
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             optionsBuilder.ReplaceService<IModelCacheKeyFactory, EntityModelCacheKeyFactory>();
+        }
+
+        /// <summary>
+        /// 实体的引用类型列按可空处理，不从可空注解推断必填
+        /// </summary>
+        protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        {
+            configurationBuilder.Conventions.Remove(typeof(NonNullableReferencePropertyConvention));
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
