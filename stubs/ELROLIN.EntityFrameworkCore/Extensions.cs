@@ -32,7 +32,7 @@ namespace ELROLIN.EntityFrameworkCore.Extensions
         {
             database.OpenConnection();
             var ds = new DataSet();
-            using var reader = database.GetDbConnection().ExecuteReader(sql, param, database.CurrentTransaction?.GetDbTransaction());
+            using var reader = database.GetDbConnection().ExecuteReader(sql, param.AsSqlParameters(), database.CurrentTransaction?.GetDbTransaction());
             while (!reader.IsClosed)
             {
                 var dt = new DataTable();
@@ -40,6 +40,36 @@ namespace ELROLIN.EntityFrameworkCore.Extensions
                 ds.Tables.Add(dt);
             }
             return ds;
+        }
+
+        /// <summary>
+        /// 字典参数按 "@" + 键名绑定（键名本身可带 @，如会话变量 @@CURRENT_USER_ID 的键为 @CURRENT_USER_ID）；
+        /// 其余参数交给 Dapper
+        /// </summary>
+        internal static object AsSqlParameters(this object param)
+        {
+            return param is IDictionary<string, object> values ? new PrefixedParameters(values) : param;
+        }
+
+        private class PrefixedParameters : SqlMapper.IDynamicParameters
+        {
+            private readonly IDictionary<string, object> _values;
+
+            public PrefixedParameters(IDictionary<string, object> values)
+            {
+                _values = values;
+            }
+
+            public void AddParameters(IDbCommand command, SqlMapper.Identity identity)
+            {
+                foreach (var (key, value) in _values)
+                {
+                    var parameter = command.CreateParameter();
+                    parameter.ParameterName = "@" + key;
+                    parameter.Value = value ?? DBNull.Value;
+                    command.Parameters.Add(parameter);
+                }
+            }
         }
     }
 }

@@ -3,6 +3,7 @@
 // so temporary tables live through a request); entities go through EF Core.
 using Dapper;
 using ELROLIN.EntityFrameworkCore.DbContexts;
+using ELROLIN.EntityFrameworkCore.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using System.Data;
@@ -89,7 +90,7 @@ namespace ELROLIN.EntityFrameworkCore.Repositories
         public DataTable SqlQuery(string sql, object param = null)
         {
             var dt = new DataTable();
-            using var reader = Connection.ExecuteReader(sql, param, Transaction);
+            using var reader = Connection.ExecuteReader(sql, param.AsSqlParameters(), Transaction);
             dt.Load(reader);
             return dt;
         }
