@@ -28,12 +28,12 @@ INSERT INTO erp_sys_role_store(role_id, store_id) VALUES (101, 1);");
 
         private async Task<(string code, long id)> CreateAsync(string token = null, string ip = "10.0.0.1")
         {
-            var code = await _host.SendAsync(HttpMethod.Post, "/api/CreateAuthRequest?storeId=1&module=1&bizType=1&content=%7B%7D&bizNo=SO1", token: token ?? StaffToken, headers: new Dictionary<string, string> { ["X-Forwarded-For"] = ip });
+            var code = await _host.SendAsync(HttpMethod.Post, "/api/CreateAuthRequest?storeId=1&module=1&bizType=1&content=%7B%7D&bizNo=SO1", token: token, headers: new Dictionary<string, string> { ["X-Forwarded-For"] = ip });
             return (code, long.Parse(await _host.GetAsync("/api/ConvertAuthCodeToId?code=" + code)));
         }
 
         private async Task<JObject> GetAsync(string path, string token = null, string ip = "10.0.0.1") =>
-            JObject.Parse(await _host.GetAsync(path, token ?? StaffToken, new Dictionary<string, string> { ["X-Forwarded-For"] = ip }));
+            JObject.Parse(await _host.GetAsync(path, token, new Dictionary<string, string> { ["X-Forwarded-For"] = ip }));
 
         private Task<JObject> AuditAsync(long id, string token, int status = 2) =>
             _host.PostAsync($"/api/AuditAuthRequest?id={id}&status={status}&reason=ok", new { }, token);

@@ -72,12 +72,12 @@ VALUES (@module, @name, @fields, @tables, @sumFields, @groupFields, @where, @sql
         }
 
         /// <summary>
-        /// 以 ClientGuid 租户与 token 用户（默认员工）发请求，返回响应正文
+        /// 以 ClientGuid 租户与 token 用户（未给时为员工）发请求，返回响应正文
         /// </summary>
-        public async Task<string> SendAsync(HttpMethod method, string path, object body = null, string token = StaffTokenMarker, IDictionary<string, string> headers = null)
+        public async Task<string> SendAsync(HttpMethod method, string path, object body = null, string token = null, IDictionary<string, string> headers = null)
         {
             var request = new HttpRequestMessage(method, path);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token == StaffTokenMarker ? StaffToken : token);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token ?? StaffToken);
             var allHeaders = new Dictionary<string, string> { ["ClientGuid"] = TenantId };
             foreach (var header in headers ?? new Dictionary<string, string>())
             {
@@ -95,17 +95,15 @@ VALUES (@module, @name, @fields, @tables, @sumFields, @groupFields, @where, @sql
             return await response.Content.ReadAsStringAsync();
         }
 
-        public async Task<JObject> PostAsync(string path, object body, string token = StaffTokenMarker, IDictionary<string, string> headers = null)
+        public async Task<JObject> PostAsync(string path, object body, string token = null, IDictionary<string, string> headers = null)
         {
             return JObject.Parse(await SendAsync(HttpMethod.Post, path, body, token, headers));
         }
 
-        public Task<string> GetAsync(string path, string token = StaffTokenMarker, IDictionary<string, string> headers = null)
+        public Task<string> GetAsync(string path, string token = null, IDictionary<string, string> headers = null)
         {
             return SendAsync(HttpMethod.Get, path, null, token, headers);
         }
-
-        private const string StaffTokenMarker = "staff";
     }
 
     /// <summary>
