@@ -31,12 +31,17 @@ namespace ELROLIN.Common.Web.Tests
 
             var single = await _host.PostAsync("/api/ExecQuery", new { Name = "lc_stores", IsSingleResult = true, Params = new[] { Param("x", "二号店") } });
             Assert.Equal("2", (string)single["data"]["id"]);
+
+            AddQuery("lc_no_where", "id", "erp_sto_store", where: null);
+            var all = await _host.PostAsync("/api/ExecQuery", new { Name = "lc_no_where" });
+            Assert.Equal(new[] { "1", "2", "3", "4", "5" }, Ids(all["data"]));
         }
 
         [Fact]
-        public async Task InWithACommaList_AndOrLikeCutByJieba()
+        public async Task InWithACommaList_OrLikeCutByJieba_AndIncludeAttachedLeft()
         {
             AddQuery("lc_in", "id", "erp_sto_store", "id IN (@ids)");
+            AddQuery("lc_include", "id", "erp_sto_store", "name LIKE @name");
             AddQuery("lc_orlike", "id", "erp_sto_store", "(name orlike @kw)");
 
             var inList = await _host.PostAsync("/api/ExecQuery", new { Name = "lc_in", Params = new[] { Param("ids", "1,3", "in") } });
@@ -45,6 +50,10 @@ namespace ELROLIN.Common.Web.Tests
             // 新华图书 → 新华 | 图书
             var orLike = await _host.PostAsync("/api/ExecQuery", new { Name = "lc_orlike", Params = new[] { Param("kw", "新华图书", "orlike") } });
             Assert.Equal(new[] { "3", "4" }, Ids(orLike["data"]));
+
+            // left：以值开头（一号店、二号店都不以“号”开头）
+            var startsWith = await _host.PostAsync("/api/ExecQuery", new { Name = "lc_include", Params = new[] { new { Name = "name", Value = "号", Oper = "include", Attach = new[] { "left" } } } });
+            Assert.Empty(startsWith["data"]);
         }
 
         [Fact]
@@ -95,6 +104,16 @@ namespace ELROLIN.Common.Web.Tests
             Assert.Equal(5, (int)page["data"]["totalRow"]);
             Assert.Equal("150", (string)page["data"]["totalData"][0]["num"]);
 
+            AddQuery("lc_paging_no_where", "id", "erp_sto_store", where: null);
+            var noWhere = await _host.PostAsync("/api/ExecQueryPaging", new { Name = "lc_paging_no_where", PageNo = 1, PageSize = 2 });
+            Assert.Equal(new[] { "1", "2" }, Ids(noWhere["data"]["pageData"]));
+
+            // {{PAGER}} 子查询，where 自带排序且未传 OrderBy
+            AddQuery("lc_pager", "id", "(SELECT id FROM erp_sto_store ORDER BY id DESC {{PAGER}}) t", "id > 0 ORDER BY id DESC");
+            var pager = await _host.PostAsync("/api/ExecQueryPaging", new { Name = "lc_pager", PageNo = 1, PageSize = 2 });
+            Assert.Equal(new[] { "5", "4" }, Ids(pager["data"]["pageData"]));
+            Assert.Equal(5, (int)pager["data"]["totalRow"]);
+
             var zero = await _host.PostAsync("/api/ExecQueryPaging", new { Name = "lc_paging", PageNo = 0, PageSize = 2 });
             Assert.False((bool)zero["success"]);
             Assert.Equal("PageNo不能小于等于0", (string)zero["message"]);
@@ -103,12 +122,13 @@ namespace ELROLIN.Common.Web.Tests
         [Fact]
         public async Task MultidataQuery_ReturnsOneTablePerSelect()
         {
-            AddQuery("lc_multi", multidata: true, sql: "SELECT id, name FROM erp_sto_store WHERE id = @id; SELECT COUNT(1) AS cnt FROM tb_user_point_flow WHERE order_no LIKE 'LC%'");
+            AddQuery("lc_multi", multidata: true, sql: "SELECT id, name FROM erp_sto_store WHERE id = @id; SELECT COUNT(1) AS cnt FROM tb_user_point_flow WHERE order_no LIKE 'LC%'; select name FROM erp_sto_store WHERE id = 1");
 
             var result = await _host.PostAsync("/api/ExecMultidataQuery", new { Name = "lc_multi", Params = new[] { Param("id", 4) } });
 
             Assert.Equal("图书城", (string)result["data"]["query1"][0]["name"]);
             Assert.Equal("5", (string)result["data"]["query2"][0]["cnt"]);
+            Assert.Equal("一号店", (string)result["data"]["query3"][0]["name"]);
         }
 
         [Fact]

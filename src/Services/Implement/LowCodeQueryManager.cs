@@ -105,6 +105,14 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     }
 
     /// <summary>
+    /// 校验排序：仅允许 order by 字段(可带函数、asc/desc)列表
+    /// </summary>
+    private static void ValidateOrderBy(string orderBy)
+    {
+        if (!string.IsNullOrEmpty(orderBy) && !_orderByRegex.IsMatch(orderBy)) throw new ELROLINException("排序参数不合法");
+    }
+
+    /// <summary>
     /// 校验查询是否存在及是否为多数据集查询
     /// </summary>
     private void ValidateQuery(LowCodeQuery query, bool needMultidata)
@@ -125,6 +133,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     {
         LowCodeQuery query = await GetLowCodeQueryEntityAsync(inputDto.Name);
         ValidateQuery(query, false);
+        ValidateOrderBy(inputDto.OrderBy);
 
         if (!inputDto.IsSingleResult)
         {
@@ -188,6 +197,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     {
         LowCodeQuery query = await GetLowCodeQueryEntityAsync(inputDto.Name);
         ValidateQuery(query, false);
+        ValidateOrderBy(inputDto.OrderBy);
 
         if (!inputDto.IsSingleResult && string.IsNullOrEmpty(inputDto.OrderBy))
         {
@@ -249,12 +259,13 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     {
         LowCodeQuery query = await GetLowCodeQueryEntityAsync(inputDto.Name);
         ValidateQuery(query, false);
+        ValidateOrderBy(inputDto.OrderBy);
 
         var sortKey = "";
         if (string.IsNullOrEmpty(inputDto.OrderBy))
         {
             //正则判断是否包含order by
-            var match = Regex.Match(query.query_where.ToLower(), @"\s{1,}order\s{1,}by\s{1,}");
+            var match = Regex.Match((query.query_where ?? "").ToLower(), @"\s{1,}order\s{1,}by\s{1,}");
             if (!match.Success)
             {
                 //不传值时，默认使用固定的orderby (多表排序可能性能低)
@@ -310,8 +321,8 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
 
         if (!string.IsNullOrEmpty(sortKey))
         {
-            string sortValue = sbWhereCopy.ToString().ToLower();
-            var index = sortValue.IndexOf(sortKey);
+            string sortValue = sbWhereCopy.ToString();
+            var index = sortValue.ToLower().IndexOf(sortKey);
             if (index > -1)
             {
                 sortValue = sortValue.Substring(0, index);
@@ -329,7 +340,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         {
             query.query_tables = query.query_tables.Replace(PagerPlaceholder, $"{inputDto.OrderBy} {fetchSql}");
             fetchSql = "";
-            sbSql.Append($"                \r\n                SELECT {query.query_fields} FROM {query.query_tables} WHERE {(sbWhere.Length > 0 ? sbWhere : "0=0")} {(inputDto.OrderBy.ToLower().Contains("sum") ? "" : inputDto.OrderBy)} {fetchSql};");
+            sbSql.Append($"                \r\n                SELECT {query.query_fields} FROM {query.query_tables} WHERE {(sbWhere.Length > 0 ? sbWhere : "0=0")} {(inputDto.OrderBy?.ToLower().Contains("sum") == true ? "" : inputDto.OrderBy)} {fetchSql};");
         }
         else
         {
@@ -694,7 +705,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         if (query.is_multidata == false)
         {
             orLikeMatcheList.Add(new KeyValuePair<string, List<Match>>("query_tables", Regex.Matches(query.query_tables, @"\(\s*\S+\s+orlike\s+[^\)]+\)", reg_option).ToList()));
-            orLikeMatcheList.Add(new KeyValuePair<string, List<Match>>("query_where", Regex.Matches(query.query_where, @"\(\s*\S+\s+orlike\s+[^\)]+\)", reg_option).ToList()));
+            orLikeMatcheList.Add(new KeyValuePair<string, List<Match>>("query_where", Regex.Matches(query.query_where ?? "", @"\(\s*\S+\s+orlike\s+[^\)]+\)", reg_option).ToList()));
         }
 
 
@@ -721,7 +732,8 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                 if (paramItem.Oper == EnumExecQueryParamOperType.包含.ToDescription() || paramItem.Oper == EnumExecQueryParamOperType.不包含.ToDescription())
                 {
                     //条件默认采用两端匹配
-                    paramItem.Value = $"%{paramItem.Value}%";
+                    var likeValue = paramItem.Value;
+                    paramItem.Value = $"%{likeValue}%";
 
                     //条件匹配 attach||(属性 查询参数附加项 如：right、left)  分页查询中需要用到该属性
                     if (paramItem.Attach != null && paramItem.Attach.Length != 0)
@@ -729,10 +741,10 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                         switch (paramItem.Attach[0].ToLower())
                         {
                             case "left":
-                                paramItem.Value = $"{paramItem.Value}%";
+                                paramItem.Value = $"{likeValue}%";
                                 break;
                             case "right":
-                                paramItem.Value = $"%{paramItem.Value}";
+                                paramItem.Value = $"%{likeValue}";
                                 break;
                         }
                     }
@@ -889,7 +901,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                         {
                             query.query_tables = Regex.Replace(query.query_tables, regPattern, v);
 
-                            query.query_where = Regex.Replace(query.query_where, regPattern, v);
+                            query.query_where = Regex.Replace(query.query_where ?? "", regPattern, v);
                         }
                     }
 
@@ -927,17 +939,17 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         return new Tuple<Dictionary<string, object>, Action<IRepositoryBase, IDbConnection>, ELROLIN.Common.Base.Models.CurrentUserInfo>(dicParam, (IRepositoryBase repository, IDbConnection conn) =>
         {
             //如果使用了临时表,则在最后执行DropTable
-            if (query.db_type == EnumDBType.MySQL && repository != null && tempTableList.Count != 0)
+            if (query.db_type == EnumDBType.MySQL && conn != null && tempTableList.Count != 0)
             {
-                repository.ExecuteSqlRaw($"DROP TEMPORARY TABLE IF EXISTS {string.Join(",", tempTableList)};");
+                Dapper.SqlMapper.Execute(conn, $"DROP TEMPORARY TABLE IF EXISTS {string.Join(",", tempTableList)};");
                 return;
             }
             tempTableList.ForEach(tempTable =>
             {
-                if (query.db_type == EnumDBType.SQLServer && conn != null)
+                if (query.db_type == EnumDBType.SQLServer && repository != null)
                 {
                     var sql = $"IF OBJECT_ID('{tempTable}') IS NOT NULL\r\n                                                        DROP TABLE {tempTable};";
-                    Dapper.SqlMapper.Execute(conn, sql);
+                    repository.ExecuteSqlRaw(sql);
                 }
             });
         }, sessionUser);
@@ -1217,7 +1229,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                 }
 
                 var val = Convert.ToString(dicParam[match.Value] ?? "0");
-                if (val != null && (val.Contains("--") || val.Contains("//") || val.Contains("/*")))
+                if (val != null && (val.Contains("--") || val.Contains("//") || val.Contains("/*") || !_tableVarValueRegex.IsMatch(val)))
                 {
                     throw new ELROLINException("存在非法字符");
                 }
@@ -1398,14 +1410,9 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                 {
                     try
                     {
-                        // 按 SELECT 语句个数读取结果集
-                        var _sqlArr = sql.Split(';').Where(x => x.Trim().Length > 0 && x.Trim().StartsWith("SELECT")).ToArray();
-                        if (_sqlArr.Length == 0)
-                        {
-                            _sqlArr = new string[] { sql };
-                        }
+                        // 逐个读取结果集直至读完
                         var gridReader = conn.QueryMultiple(sql, dicWhereParam);
-                        for (int i = 0; i < _sqlArr.Length; i++)
+                        while (!gridReader.IsConsumed)
                         {
                             ds1.Tables.Add(ToDataTable(gridReader.Read()));
                         }
@@ -1432,7 +1439,8 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     {
         if (string.IsNullOrEmpty(matchSort)) return orderBy;
         var matchSortObj = JsonConvert.DeserializeAnonymousType(matchSort, new { field = "", value = "" });
-        var oBAArr = orderBy.Split(' ').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
+        if (!_sortFieldRegex.IsMatch(matchSortObj.field ?? "")) throw new ELROLINException("排序参数不合法");
+        var oBAArr = (orderBy ?? DefaultOrderBy).Split(' ').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
 
         var arr = new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9" };
         var arr1 = new[] { "一", "二", "三", "四", "五", "六", "七", "八", "九" };
@@ -1466,6 +1474,21 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         list = list.Distinct().ToList();
         return "order by " + string.Join(",", list.Select(val => @$"dbo.fn_contains_count({matchSortObj.field},'{val.Replace("'", "''")}') desc")) + ", " + string.Join(" ", oBAArr.Skip(2));
     }
+
+    /// <summary>
+    /// 前端排序:order by 字段[(参数)] [asc|desc][, ...]
+    /// </summary>
+    private static readonly Regex _orderByRegex = new Regex(@"^\s*order\s+by\s+[\w\.`\[\]]+(\([\w\.\*]*\))?(\s+(asc|desc))?(\s*,\s*[\w\.`\[\]]+(\([\w\.\*]*\))?(\s+(asc|desc))?)*\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    /// <summary>
+    /// 匹配度排序字段(列名,可带表别名)
+    /// </summary>
+    private static readonly Regex _sortFieldRegex = new Regex(@"^[\w\.`\[\]]+$", RegexOptions.Compiled);
+
+    /// <summary>
+    /// 表变量($XXX)的值:表名/字段名列表
+    /// </summary>
+    private static readonly Regex _tableVarValueRegex = new Regex(@"^[\w\.\-]*(\s*,\s*[\w\.\-]+)*$", RegexOptions.Compiled);
 
     /// <summary>
     /// 默认排序

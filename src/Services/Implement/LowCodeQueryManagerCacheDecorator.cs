@@ -232,7 +232,7 @@ namespace ELROLIN.Common.Web.Services.Implement
             {
                 throw;
             }
-            catch when (query.module != EnumLowCodeQueryModule.蓝粤线上商城)
+            catch when (query.module != EnumLowCodeQueryModule.蓝粤线上商城 && !UsesMallMemberSession(query, query.db_type))
             {
                 return "anonymous";
             }
