@@ -179,6 +179,7 @@ WHERE usr.id=@userId
             saveLog.auth_time = DateTime.Now;
             saveLog.reason = reason;
             saveLog.auth_ip = ip;
+            saveLog.update_time = DateTime.Now;
             _authBizLogOtherRepository.Update(saveLog,saveChanges: true);
             // The cache is rewritten under the same code so that CheckAuthRequest sees the
             // decision. The TTL restarts at 30 minutes, but the id-to-code entry keeps its
