@@ -939,17 +939,17 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         return new Tuple<Dictionary<string, object>, Action<IRepositoryBase, IDbConnection>, ELROLIN.Common.Base.Models.CurrentUserInfo>(dicParam, (IRepositoryBase repository, IDbConnection conn) =>
         {
             //如果使用了临时表,则在最后执行DropTable
-            if (query.db_type == EnumDBType.MySQL && conn != null && tempTableList.Count != 0)
+            if (query.db_type == EnumDBType.MySQL && repository != null && tempTableList.Count != 0)
             {
-                Dapper.SqlMapper.Execute(conn, $"DROP TEMPORARY TABLE IF EXISTS {string.Join(",", tempTableList)};");
+                repository.ExecuteSqlRaw($"DROP TEMPORARY TABLE IF EXISTS {string.Join(",", tempTableList)};");
                 return;
             }
             tempTableList.ForEach(tempTable =>
             {
-                if (query.db_type == EnumDBType.SQLServer && repository != null)
+                if (query.db_type == EnumDBType.SQLServer && conn != null)
                 {
                     var sql = $"IF OBJECT_ID('{tempTable}') IS NOT NULL\r\n                                                        DROP TABLE {tempTable};";
-                    repository.ExecuteSqlRaw(sql);
+                    Dapper.SqlMapper.Execute(conn, sql);
                 }
             });
         }, sessionUser);
