@@ -48,11 +48,11 @@ namespace ELROLIN.Common.Web.Filters
                         {
                             Engine engine = new Engine();
                             engine.SetValue("__requestBody", requestBody);
-                            var contiunStr = this.ContinueFunc + "(JSON.parse(__requestBody))";
+                            var continueScript = this.ContinueFunc + "(JSON.parse(__requestBody))";
                             // ContinueFunc is a script function name or expression called with the
                             // parsed body; a false result means no authorisation is required, so
                             // the action runs without consuming a code.
-                            if (!engine.Evaluate(contiunStr).AsBoolean())
+                            if (!engine.Evaluate(continueScript).AsBoolean())
                             {
                                 await base.OnActionExecutionAsync(context, next);
                                 return;

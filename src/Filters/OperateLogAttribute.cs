@@ -85,10 +85,10 @@ namespace ELROLIN.Common.Web.Filters
                 request_content = requestBodystr
             };
             using ILifetimeScope scope = IocManager.Container.BeginLifetimeScope();
-            IERPOperateLogManager eRPOperateLog = scope.Resolve<IERPOperateLogManager>();
+            IERPOperateLogManager operateLogManager = scope.Resolve<IERPOperateLogManager>();
             // The log row is inserted before the action runs, so an entry exists even if the
             // action throws; the result filter later fills in completion details by id.
-            eRPOperateLog.InsertOperateLogs(new List<ERPOperateLog>() { item });
+            operateLogManager.InsertOperateLogs(new List<ERPOperateLog>() { item });
 
             // The entry is kept in HttpContext.Items so OnResultExecutionAsync in the same request
             // can find it and update it.
@@ -127,8 +127,8 @@ namespace ELROLIN.Common.Web.Filters
                             log.response_content = JsonConvert.SerializeObject(jsonResult.Value);
                         }
                             using ILifetimeScope scope = IocManager.Container.BeginLifetimeScope();
-                            IERPOperateLogManager eRPOperateLog = scope.Resolve<IERPOperateLogManager>();
-                            eRPOperateLog.OperateLogComplete(log.id, log.response_content);
+                            IERPOperateLogManager operateLogManager = scope.Resolve<IERPOperateLogManager>();
+                            operateLogManager.OperateLogComplete(log.id, log.response_content);
                     }
                 }
             }

@@ -569,13 +569,13 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                     return;
                 }
 
-                var fied = match.Value.ToUpper();
-                if (!userSessionValueDic.ContainsKey(fied))
+                var sessionField = match.Value.ToUpper();
+                if (!userSessionValueDic.ContainsKey(sessionField))
                 {
-                    throw new ELROLINException("会话变量" + fied + "尚未设值");
+                    throw new ELROLINException("会话变量" + sessionField + "尚未设值");
                 }
 
-                var val = userSessionValueDic[fied];
+                var val = userSessionValueDic[sessionField];
                 if (val == null)
                 {
                     val = funcNullCalc();
@@ -585,8 +585,8 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
             }
         }
 
-        var commonValMatchs = Regex.Matches(scripts, @"@[a-zA-Z0-9_]+");
-        foreach (Match match in commonValMatchs)
+        var commonValMatches = Regex.Matches(scripts, @"@[a-zA-Z0-9_]+");
+        foreach (Match match in commonValMatches)
         {
             if (dbType == EnumDBType.SQLServer)
             {
@@ -701,11 +701,11 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
 
         var reg_option = RegexOptions.Multiline | RegexOptions.IgnoreCase;
         // 存储查询条件中的 orlike 匹配
-        List<KeyValuePair<string, List<Match>>> orLikeMatcheList = new();
+        List<KeyValuePair<string, List<Match>>> orLikeMatchList = new();
         if (query.is_multidata == false)
         {
-            orLikeMatcheList.Add(new KeyValuePair<string, List<Match>>("query_tables", Regex.Matches(query.query_tables, @"\(\s*\S+\s+orlike\s+[^\)]+\)", reg_option).ToList()));
-            orLikeMatcheList.Add(new KeyValuePair<string, List<Match>>("query_where", Regex.Matches(query.query_where ?? "", @"\(\s*\S+\s+orlike\s+[^\)]+\)", reg_option).ToList()));
+            orLikeMatchList.Add(new KeyValuePair<string, List<Match>>("query_tables", Regex.Matches(query.query_tables, @"\(\s*\S+\s+orlike\s+[^\)]+\)", reg_option).ToList()));
+            orLikeMatchList.Add(new KeyValuePair<string, List<Match>>("query_where", Regex.Matches(query.query_where ?? "", @"\(\s*\S+\s+orlike\s+[^\)]+\)", reg_option).ToList()));
         }
 
 
@@ -850,13 +850,13 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                         //拼接where条件(对orlike特殊处理,防止in子查询)
                         Func<string, string, string> funcJoinOrLikeWhere = (key, str) =>
                         {
-                            var matcheList = orLikeMatcheList.FirstOrDefault(x => x.Key == key);
-                            if (string.IsNullOrEmpty(matcheList.Key))
+                            var matchList = orLikeMatchList.FirstOrDefault(x => x.Key == key);
+                            if (string.IsNullOrEmpty(matchList.Key))
                             {
                                 return str;
                             }
-                            orLikeMatcheList.Remove(matcheList);
-                            var matches = matcheList.Value;
+                            orLikeMatchList.Remove(matchList);
+                            var matches = matchList.Value;
                             if (matches.Count > 1) throw new ELROLINException("最多仅支持1个orlike条件");
                             if (matches.Any())
                             {
@@ -918,7 +918,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         }
 
         //处理未使用的orlike,以防止Sql的异常(使用1=1替换)
-        orLikeMatcheList.ForEach(item =>
+        orLikeMatchList.ForEach(item =>
         {
             var placeValue = "1=1";
 
@@ -1216,11 +1216,11 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
             var sql = sqlArr[i];
             if (string.IsNullOrEmpty(sql)) continue;
             var reg = @"\$[A-Z_]+(?<!_)";
-            var mathcList = Regex.Matches(sql, reg);
-            if (!mathcList.Any()) continue;
-            for (int j = 0; j < mathcList.Count; j++)
+            var matchList = Regex.Matches(sql, reg);
+            if (!matchList.Any()) continue;
+            for (int j = 0; j < matchList.Count; j++)
             {
-                var match = mathcList[j];
+                var match = matchList[j];
 
                 //将 $xxx(表变量) 替换  (query_fields,query_tables,query_where)
                 if (!dicParam.ContainsKey(match.Value))
@@ -1269,7 +1269,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     {
         var data = items.ToArray();
         var dt = new DataTable();
-        if (data.Count() == 0) return dt;
+        if (data.Length == 0) return dt;
         foreach (var key in ((IDictionary<string, object>)data.First()).Keys)
         {
             dt.Columns.Add(key);
@@ -1366,12 +1366,12 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                 }, sessionUser);
                 return dt;
             case EnumDBType.MySQL:
-                DataTable tem = null;
+                DataTable mySqlTable = null;
                 ExecMySQL((conn) =>
                 {
                     try
                     {
-                        tem = ToDataTable(conn.Query(sql, dicWhereParam));
+                        mySqlTable = ToDataTable(conn.Query(sql, dicWhereParam));
                     }
                     finally
                     {
@@ -1379,7 +1379,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                     }
                 }, query.module, sessionUser);
 
-                return tem;
+                return mySqlTable;
         }
 
         return null;
@@ -1405,7 +1405,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                 }, sessionUser);
                 return ds;
             case EnumDBType.MySQL:
-                DataSet ds1 = new DataSet();
+                DataSet mySqlDataSet = new DataSet();
                 ExecMySQL((conn) =>
                 {
                     try
@@ -1414,7 +1414,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                         var gridReader = conn.QueryMultiple(sql, dicWhereParam);
                         while (!gridReader.IsConsumed)
                         {
-                            ds1.Tables.Add(ToDataTable(gridReader.Read()));
+                            mySqlDataSet.Tables.Add(ToDataTable(gridReader.Read()));
                         }
                     }
                     finally
@@ -1422,7 +1422,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                         funcComplete?.Invoke(null, conn);
                     }
                 }, query.module, sessionUser);
-                return ds1;
+                return mySqlDataSet;
 
         }
 
@@ -1440,39 +1440,39 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         if (string.IsNullOrEmpty(matchSort)) return orderBy;
         var matchSortObj = JsonConvert.DeserializeAnonymousType(matchSort, new { field = "", value = "" });
         if (!_sortFieldRegex.IsMatch(matchSortObj.field ?? "")) throw new ELROLINException("排序参数不合法");
-        var oBAArr = (orderBy ?? DefaultOrderBy).Split(' ').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
+        var orderByWords = (orderBy ?? DefaultOrderBy).Split(' ').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
 
-        var arr = new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9" };
-        var arr1 = new[] { "一", "二", "三", "四", "五", "六", "七", "八", "九" };
+        var arabicDigits = new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9" };
+        var chineseDigits = new[] { "一", "二", "三", "四", "五", "六", "七", "八", "九" };
         var list = new List<string>() { matchSortObj.value, matchSortObj.value, matchSortObj.value, matchSortObj.value };
         if (Regex.IsMatch(matchSortObj.value, @"[一-二亍-五五四亚-六百八]"))
         {
-            for (int i = 0; i < arr.Length; i++)
+            for (int i = 0; i < arabicDigits.Length; i++)
             {
                 for (int j = 0; j < list.Count; j++)
                 {
                     if (j == 1 || j == 3)
                     {
-                        list[j] = list[j].Replace(arr1[i], arr[i]);
+                        list[j] = list[j].Replace(chineseDigits[i], arabicDigits[i]);
                     }
                 }
             }
         }
         if (Regex.IsMatch(matchSortObj.value, @"[1-9]"))
         {
-            for (int i = 0; i < arr.Length; i++)
+            for (int i = 0; i < arabicDigits.Length; i++)
             {
                 for (int j = 0; j < list.Count; j++)
                 {
                     if (j == 2 || j == 3)
                     {
-                        list[j] = list[j].Replace(arr[i], arr1[i]);
+                        list[j] = list[j].Replace(arabicDigits[i], chineseDigits[i]);
                     }
                 }
             }
         }
         list = list.Distinct().ToList();
-        return "order by " + string.Join(",", list.Select(val => @$"dbo.fn_contains_count({matchSortObj.field},'{val.Replace("'", "''")}') desc")) + ", " + string.Join(" ", oBAArr.Skip(2));
+        return "order by " + string.Join(",", list.Select(val => @$"dbo.fn_contains_count({matchSortObj.field},'{val.Replace("'", "''")}') desc")) + ", " + string.Join(" ", orderByWords.Skip(2));
     }
 
     /// <summary>
@@ -1509,15 +1509,15 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     {
         if (!string.IsNullOrEmpty(queryString))
         {
-            var arr = queryString.TrimStart('?').Split('&');
+            var pairs = queryString.TrimStart('?').Split('&');
             var execQueryParams = new List<ExecQueryParamDto>();
-            foreach (var item in arr)
+            foreach (var item in pairs)
             {
                 if (item.ToLower().StartsWith("query_name=")) continue;
-                var arr2 = item.Split('=');
-                if (arr2.Length == 2)
+                var pair = item.Split('=');
+                if (pair.Length == 2)
                 {
-                    var val = arr2[1].Trim();
+                    var val = pair[1].Trim();
                     var oper = "=";
                     val = HttpUtility.UrlDecode(val);
                     var valArr = val.Split('|');
@@ -1528,7 +1528,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                     }
                     execQueryParams.Add(new ExecQueryParamDto
                     {
-                        Name = arr2[0].Trim(),
+                        Name = pair[0].Trim(),
                         Value = val,
                         Oper = oper
                     });

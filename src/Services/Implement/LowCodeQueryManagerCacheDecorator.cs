@@ -217,10 +217,10 @@ namespace ELROLIN.Common.Web.Services.Implement
                     });
                 }
 
-                // Only MySQL online-mall queries ask the user context to accept ElreNor messages
-                // when it resolves the current user.
-                var receiveElreNorMsg = query.db_type == EnumDBType.MySQL && query.module == EnumLowCodeQueryModule.在线商城;
-                var userInfo = _currentUserContext?.GetCurrentUser(receiveElreNorMsg);
+                // Only MySQL online-mall queries resolve the mall user; every other query resolves
+                // the current user.
+                var isMallUser = query.db_type == EnumDBType.MySQL && query.module == EnumLowCodeQueryModule.在线商城;
+                var userInfo = _currentUserContext?.GetCurrentUser(isMallUser);
                 if (userInfo is null)
                 {
                     return "anonymous";

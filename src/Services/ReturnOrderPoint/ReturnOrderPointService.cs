@@ -96,16 +96,14 @@ GROUP BY CASE WHEN a.order_no=@order_no THEN @sale_side ELSE @return_side END, a
                 }).Select(x => (x.flow_side, x.trade_type, x.num)).ToList();
             }
 
-            // Labels are crossed in the next four sums: saleFlowIncome takes sale-side income,
-            // saleFlowExpense return-side expense, returnFlowExpense sale-side expense and
-            // returnFlowIncome return-side income, matching the summary block rather than the
-            // variable names.
-            var saleFlowIncome = sideSums.Where(x => x.flow_side == SaleSideFlow && x.trade_type == PointFlowTradeTypeIncome).Sum(x => x.num);
-            var saleFlowExpense = sideSums.Where(x => x.flow_side == ReturnSideFlow && x.trade_type == PointFlowTradeTypeExpense).Sum(x => x.num);
-            var returnFlowExpense = sideSums.Where(x => x.flow_side == SaleSideFlow && x.trade_type == PointFlowTradeTypeExpense).Sum(x => x.num);
-            var returnFlowIncome = sideSums.Where(x => x.flow_side == ReturnSideFlow && x.trade_type == PointFlowTradeTypeIncome).Sum(x => x.num);
+            // The four sums fill the result in the order of the summary block: sale-side income,
+            // return-side expense, sale-side expense, return-side income.
+            var saleSideIncome = sideSums.Where(x => x.flow_side == SaleSideFlow && x.trade_type == PointFlowTradeTypeIncome).Sum(x => x.num);
+            var returnSideExpense = sideSums.Where(x => x.flow_side == ReturnSideFlow && x.trade_type == PointFlowTradeTypeExpense).Sum(x => x.num);
+            var saleSideExpense = sideSums.Where(x => x.flow_side == SaleSideFlow && x.trade_type == PointFlowTradeTypeExpense).Sum(x => x.num);
+            var returnSideIncome = sideSums.Where(x => x.flow_side == ReturnSideFlow && x.trade_type == PointFlowTradeTypeIncome).Sum(x => x.num);
 
-            return (true, orderHead.rece_amount, orderHead.refund_amount, saleFlowIncome, saleFlowExpense, returnFlowExpense, returnFlowIncome);
+            return (true, orderHead.rece_amount, orderHead.refund_amount, saleSideIncome, returnSideExpense, saleSideExpense, returnSideIncome);
         }
 
         /// <summary>
