@@ -22,8 +22,7 @@ namespace ELROLIN.Common.Web.Extensions
             var customerId = NHttpContext.Current.CurrentCustomerId();
             // The customer id is lower-cased before the lookup, and a missing row returns null
             // rather than throwing.
-            var domainName = scope.Resolve<IOpRepository>().ExecuteSqlScalar<string>("SELECT org_domain FROM u_org WHERE id=@id", new { id = customerId.ToLower() });
-            return domainName;
+            return scope.Resolve<IOpRepository>().ExecuteSqlScalar<string>("SELECT org_domain FROM u_org WHERE id=@id", new { id = customerId.ToLower() });
         }
     }
 }

@@ -20,13 +20,11 @@ namespace ELROLIN.Common.Web.Extensions
                 var config = IocManager.Resolve<IConfiguration>();
                 if (config != null && config.GetValue<bool>("AppSettings:IsLocalDB"))
                 {
-                    var connStr = config.GetConnectionString("Redis");
-                    return connStr;
+                    return config.GetConnectionString("Redis");
                 }
                 else
                 {
-                    var connStr = AppConst.ERPRedisConnectionString(tenantId);
-                    return connStr;
+                    return AppConst.ERPRedisConnectionString(tenantId);
                 }
             });
             services.TryAddSingleton(factory);

@@ -99,7 +99,7 @@ namespace ELROLIN.Common.Web.Filters
             // and every later request with the same code is refused.
             if (cur > 1)
             {
-                context.Result = new JsonResult(CallResult.Fail($"授权请求已被使用", EnumStateCode.INNTER_ERROR));
+                context.Result = new JsonResult(CallResult.Fail("授权请求已被使用", EnumStateCode.INNTER_ERROR));
                 return;
             }
             else

@@ -69,7 +69,7 @@ namespace ELROLIN.Common.Web.Filters
             {
                 // A present but non-numeric BL-SID header makes long.Parse throw, so the request
                 // fails before the action runs.
-                storeId = long.Parse(sid??"0");
+                storeId = long.Parse(sid);
             }
             ERPOperateLog item = new ERPOperateLog()
             {

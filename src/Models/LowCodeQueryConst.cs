@@ -49,7 +49,7 @@ namespace ELROLIN.Common.Web.Models
 
 
         /// <summary>
-        /// Both getters return the same mutable dictionary, so a change made by one caller is seen
+        /// Each getter returns one shared mutable dictionary, so a change made by one caller is seen
         /// by all.
         /// </summary>
         public static Dictionary<string, string> SupportSessionFields { get { return _supportSessionValues; } }

@@ -329,9 +329,8 @@ namespace ELROLIN.Common.Web.Services.Handover
                             .ThenBy(o => o.ReportId)
                             .First();
 
-                        // CheckedDifferenceAmount is not set on the merged row, so
-                        // StoreCollectedAmount adds only deposits unless the DTO derives it from
-                        // ManyAmount and LessAmount.
+                        // CheckedDifferenceAmount is not set on the merged row: the DTO derives it
+                        // from the summed ManyAmount and LessAmount.
                         return new HandoverTodayShiftAmountDto
                         {
                             ShiftKey = g.Key,
@@ -375,10 +374,7 @@ namespace ELROLIN.Common.Web.Services.Handover
 
         private static decimal SumVirtualCashOutAmount(StoreHandoverDecimalFields fields)
         {
-            return HandoverShiftConst.VirtualCashOutFieldCodes.Sum(code =>
-            {
-                return CashOutFieldValueMap[code](fields);
-            });
+            return HandoverShiftConst.VirtualCashOutFieldCodes.Sum(code => CashOutFieldValueMap[code](fields));
         }
     }
 }

@@ -158,7 +158,7 @@ GROUP BY CASE WHEN a.order_no=@order_no THEN @sale_side ELSE @return_side END, a
 
             // A precomputed offset wins over the query, so callers inside a batch can skip the
             // database round trip.
-            var offset = returnOffset.HasValue ? returnOffset.Value : query(saleOrderNo);
+            var offset = returnOffset ?? query(saleOrderNo);
             if (!offset.found)
             {
                 return;
