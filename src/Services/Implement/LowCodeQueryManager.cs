@@ -56,7 +56,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     /// 获取当前登录用户(含商城用户)
     /// </summary>
     /// <returns></returns>
-    private ELROLIN.Common.Base.Models.CurrentUserInfo GetCurrentUser(bool isMallUser=false)
+    private CurrentUserInfo GetCurrentUser(bool isMallUser=false)
     {
         return _currentUserContext.GetCurrentUser(isMallUser);
     }
@@ -91,7 +91,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         using var ds = SqlQueryMultiple(query, query.query_sql, dicWhereParam, funcComplete, sessionUser);
 
         // 6. 其他操作
-        _opRepository.ExecuteSqlRaw($"UPDATE lowcode_query SET total_call_qty=total_call_qty+1,\r\nlast_call_time=@now WHERE id=@id", new
+        _opRepository.ExecuteSqlRaw("UPDATE lowcode_query SET total_call_qty=total_call_qty+1,\r\nlast_call_time=@now WHERE id=@id", new
         {
             id = query.id,
             now = DateTime.Now
@@ -162,7 +162,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         StripUnusedParams(querySql, dicWhereParam);
         using var dt = SqlQuery(query, querySql, dicWhereParam, funcComplete, sessionUser);
 
-        _opRepository.ExecuteSqlRaw($"UPDATE lowcode_query SET total_call_qty=total_call_qty+1,\r\nlast_call_time=@now WHERE id=@id", new
+        _opRepository.ExecuteSqlRaw("UPDATE lowcode_query SET total_call_qty=total_call_qty+1,\r\nlast_call_time=@now WHERE id=@id", new
         {
             id = query.id,
             now = DateTime.Now
@@ -223,7 +223,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         StripUnusedParams(querySql, dicWhereParam);
         using var dt = SqlQuery(query, querySql, dicWhereParam, funcComplete, sessionUser);
 
-        _opRepository.ExecuteSqlRaw($"UPDATE lowcode_query SET total_call_qty=total_call_qty+1,\r\nlast_call_time=@now WHERE id=@id", new
+        _opRepository.ExecuteSqlRaw("UPDATE lowcode_query SET total_call_qty=total_call_qty+1,\r\nlast_call_time=@now WHERE id=@id", new
         {
             id = query.id,
             now = DateTime.Now
@@ -310,7 +310,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                 fetchSql = $"OFFSET {(inputDto.PageNo - 1) * inputDto.PageSize} ROWS\r\n                                           FETCH NEXT {inputDto.PageSize} ROWS ONLY";
                 break;
             case EnumDBType.MySQL:
-                fetchSql = $"LIMIT {(inputDto.PageNo - 1) * inputDto.PageSize} , {(inputDto.PageSize)}";
+                fetchSql = $"LIMIT {(inputDto.PageNo - 1) * inputDto.PageSize} , {inputDto.PageSize}";
                 break;
             default:
                 throw new ELROLINException($"不支持DBType:{query.db_type}");
@@ -362,7 +362,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         StripUnusedParams(querySql, dicWhereParam);
         using var ds = SqlQueryMultiple(query, querySql, dicWhereParam, funcComplete, sessionUser);
 
-        _opRepository.ExecuteSqlRaw($"UPDATE lowcode_query SET total_call_qty=total_call_qty+1,\r\nlast_call_time=@now WHERE id=@id", new
+        _opRepository.ExecuteSqlRaw("UPDATE lowcode_query SET total_call_qty=total_call_qty+1,\r\nlast_call_time=@now WHERE id=@id", new
         {
             id = query.id,
             now = DateTime.Now
@@ -426,7 +426,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     /// module为系统时取运维用户;蓝粤线上商城(module=6)取会员用户及其OpenId;
     /// MySQL在线商城取商城用户;其余取当前用户。
     /// </summary>
-    private ELROLIN.Common.Base.Models.CurrentUserInfo ResolveSessionUser(LowCodeQuery query, out string openId)
+    private CurrentUserInfo ResolveSessionUser(LowCodeQuery query, out string openId)
     {
         openId = null;
         if (query.module == EnumLowCodeQueryModule.系统)
@@ -450,7 +450,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
                 throw new ELROLINException("会员登录凭证缺少OpenId，请重新登录", EnumStateCode.Http401Unauthorized, 401);
             }
             openId = elreNorUser.OpenId;
-            return new ELROLIN.Common.Base.Models.CurrentUserInfo
+            return new CurrentUserInfo
             {
                 UserId = elreNorUser.UserId,
                 StoreId = elreNorUser.StoreId,
@@ -490,7 +490,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     /// <param name="currentUser"></param>
     /// <param name="openId"></param>
     /// <exception cref="ELROLINException"></exception>
-    private void GenerateParamDic(EnumDBType dbType, string scripts, Dictionary<string, object> dicWhereParam, ELROLIN.Common.Base.Models.CurrentUserInfo currentUser, string openId)
+    private void GenerateParamDic(EnumDBType dbType, string scripts, Dictionary<string, object> dicWhereParam, CurrentUserInfo currentUser, string openId)
     {
         Func<object?> funcNullCalc = () =>
         {
@@ -646,7 +646,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     /// <param name="paramItemList"></param>
     /// <param name="actionAppendExecSql"></param>
     /// <returns></returns>
-    private Tuple<Dictionary<string, object>, Action<IRepositoryBase, IDbConnection>, ELROLIN.Common.Base.Models.CurrentUserInfo> GetWhereParamDic(LowCodeQuery query, List<ExecQueryParamDto> paramItemList, Action<string> actionAppendExecSql = null)
+    private Tuple<Dictionary<string, object>, Action<IRepositoryBase, IDbConnection>, CurrentUserInfo> GetWhereParamDic(LowCodeQuery query, List<ExecQueryParamDto> paramItemList, Action<string> actionAppendExecSql = null)
     {
 
         var dicParam = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -682,7 +682,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         }
 
         // 任一脚本涉及用户会话变量时，解析本次执行统一的会话用户
-        ELROLIN.Common.Base.Models.CurrentUserInfo sessionUser = null;
+        CurrentUserInfo sessionUser = null;
         string openId = null;
         if (sqlScriptList.Any(script => HasUserSessionVar(query.db_type, script)))
         {
@@ -936,7 +936,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         });
 
 
-        return new Tuple<Dictionary<string, object>, Action<IRepositoryBase, IDbConnection>, ELROLIN.Common.Base.Models.CurrentUserInfo>(dicParam, (IRepositoryBase repository, IDbConnection conn) =>
+        return new Tuple<Dictionary<string, object>, Action<IRepositoryBase, IDbConnection>, CurrentUserInfo>(dicParam, (IRepositoryBase repository, IDbConnection conn) =>
         {
             //如果使用了临时表,则在最后执行DropTable
             if (query.db_type == EnumDBType.MySQL && repository != null && tempTableList.Count != 0)
@@ -1287,7 +1287,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
     }
 
     //系统模块使用运维仓储,其余模块在租户作用域内执行
-    private void ExecSQLServer(LowCodeQuery query, Action<IRepositoryBase> action, ELROLIN.Common.Base.Models.CurrentUserInfo sessionUser)
+    private void ExecSQLServer(LowCodeQuery query, Action<IRepositoryBase> action, CurrentUserInfo sessionUser)
     {
         if (SysModules.Contains(query.module))
         {
@@ -1303,7 +1303,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         }
     }
 
-    private void ExecMySQL(Action<MySqlConnection> action, EnumLowCodeQueryModule module, ELROLIN.Common.Base.Models.CurrentUserInfo sessionUser)
+    private void ExecMySQL(Action<MySqlConnection> action, EnumLowCodeQueryModule module, CurrentUserInfo sessionUser)
     {
         string connStr = string.Empty;
         if (SysModules.Contains(module))
@@ -1344,7 +1344,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
         }
     }
 
-    private DataTable SqlQuery(LowCodeQuery query, string sql, Dictionary<string, object> dicWhereParam, Action<IRepositoryBase, IDbConnection> funcComplete, ELROLIN.Common.Base.Models.CurrentUserInfo sessionUser)
+    private DataTable SqlQuery(LowCodeQuery query, string sql, Dictionary<string, object> dicWhereParam, Action<IRepositoryBase, IDbConnection> funcComplete, CurrentUserInfo sessionUser)
     {
 
         _logger.LogDebug($"SqlQuery sql:{sql} params:{JsonConvert.SerializeObject(dicWhereParam)}");
@@ -1384,7 +1384,7 @@ public class LowCodeQueryManager : ILowCodeQueryManager, IDependency
 
         return null;
     }
-    private DataSet SqlQueryMultiple(LowCodeQuery query, string sql, Dictionary<string, object> dicWhereParam, Action<IRepositoryBase, IDbConnection> funcComplete, ELROLIN.Common.Base.Models.CurrentUserInfo sessionUser)
+    private DataSet SqlQueryMultiple(LowCodeQuery query, string sql, Dictionary<string, object> dicWhereParam, Action<IRepositoryBase, IDbConnection> funcComplete, CurrentUserInfo sessionUser)
     {
         _logger.LogDebug($"SqlQueryMultiple sql:{sql} params:{JsonConvert.SerializeObject(dicWhereParam)}");
 
